@@ -1,0 +1,127 @@
+using System;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Timers;
+using Microsoft.VisualBasic.CompilerServices;
+
+namespace ProcessBlocker
+{
+    internal static class Module1
+    {
+        [STAThread]
+        public static void Main()
+        {
+            aTimer.AutoReset = true;
+            aTimer.Interval = 100.0;
+            aTimer.Elapsed += tick;
+            aTimer.Start();
+            aTimer2.AutoReset = true;
+            aTimer2.Interval = 1000.0;
+            aTimer2.Elapsed += tick2;
+            aTimer2.Start();
+            // The timers fire on pool threads, so Main waits here, and any console input ends the
+            // helper.
+            Console.Read();
+        }
+
+        private static void tick(object sender, ElapsedEventArgs e)
+        {
+            int num = 0;
+            Process[] processes = Process.GetProcesses();
+            try
+            {
+                foreach (Process process in processes)
+                {
+                    bool flag = false;
+                    if (Operators.CompareString(process.ProcessName.ToString().ToLower(), "maplestory", false) == 0)
+                    {
+                        num += 1;
+                    }
+                    // The first argument holds three '/'-separated lists: index 0 is
+                    // comma-separated name fragments to block, index 1 is window classes (see
+                    // tick2), index 2 is exact names that stay allowed. Fragments are matched
+                    // against the lowercased name, so they only hit when written in lowercase.
+                    foreach (string text in Environment.GetCommandLineArgs()[1].Split(new char[] { '/' })[0].Split(new char[] { ',' }))
+                    {
+                        if (process.ProcessName.ToLower().Contains(text))
+                        {
+                            bool allowed = false;
+                            // Allowed names must equal the whole lowercased name. Given "cheat"
+                            // blocked and "cheatviewer" allowed, "cheatviewer" runs but
+                            // "cheattool" is killed.
+                            foreach (string text2 in Environment.GetCommandLineArgs()[1].Split(new char[] { '/' })[2].Split(new char[] { ',' }))
+                            {
+                                if (Operators.CompareString(process.ProcessName.ToLower(), text2, false) == 0)
+                                {
+                                    allowed = true;
+                                }
+                            }
+                            if (!allowed)
+                            {
+                                flag = true;
+                            }
+                        }
+                    }
+                    if (flag)
+                    {
+                        process.Kill();
+                        Console.WriteLine("Blocked/" + process.ProcessName.ToString());
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                // Any failure, such as a missing argument or a kill that is refused, ends this
+                // scan early. The keep-alive below is still printed.
+                ProjectData.SetProjectError(ex);
+                ProjectData.ClearProjectError();
+            }
+            Console.WriteLine("KA_PCH");
+            if (num > 1)
+            {
+                Console.WriteLine("MapleCount/" + Conversions.ToString(num));
+            }
+            IntPtr intPtr = FindWindow("MapleStoryClass", null);
+            if (intPtr != IntPtr.Zero)
+            {
+                string className = "MapleStoryClass";
+                string windowName = null;
+                // Searching top-level windows after the first one finds a second window of the
+                // same class, so two or more clients always report 2.
+                if (FindWindowEx(IntPtr.Zero, intPtr, ref className, ref windowName) != IntPtr.Zero)
+                {
+                    Console.WriteLine("MapleCount/2");
+                }
+            }
+        }
+
+        public static void tick2(object sender, ElapsedEventArgs e)
+        {
+            string[] array = Environment.GetCommandLineArgs()[1].Split(new char[] { '/' })[1].Split(new char[] { ',' });
+            for (int i = 0; i < array.Length; i++)
+            {
+                string text = array[i];
+                if (FindWindow(text, null) != IntPtr.Zero)
+                {
+                    Console.WriteLine("Detected/" + text);
+                    // The scan stops after the first pass that finds a window, but every name in
+                    // that pass is still reported.
+                    aTimer2.Enabled = false;
+                }
+            }
+        }
+
+        [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId", CharSet = CharSet.Ansi, ExactSpelling = true, SetLastError = true)]
+        public static extern uint GetWindowThreadProcessId(IntPtr hwnd, ref uint ProcessID);
+
+        [DllImport("user32.dll", EntryPoint = "FindWindow", CharSet = CharSet.Auto, SetLastError = true)]
+        private static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
+
+        [DllImport("user32.dll", EntryPoint = "FindWindowEx", CharSet = CharSet.Auto, SetLastError = true)]
+        private static extern IntPtr FindWindowEx(IntPtr hwndParent, IntPtr hwndChildAfter, [MarshalAs(UnmanagedType.VBByRefStr)] ref string lpszClass, [MarshalAs(UnmanagedType.VBByRefStr)] ref string lpszWindow);
+
+        private static Timer aTimer = new Timer();
+
+        private static Timer aTimer2 = new Timer();
+    }
+}
