@@ -88,7 +88,7 @@ namespace ProcessBlocker
                 string windowName = null;
                 // Searching top-level windows after the first one finds a second window of the
                 // same class, so two or more clients always report 2.
-                if (FindWindowEx(IntPtr.Zero, intPtr, ref className, ref windowName) != IntPtr.Zero)
+                if (FindWindowEx(IntPtr.Zero, intPtr, className, windowName) != IntPtr.Zero)
                 {
                     Console.WriteLine("MapleCount/2");
                 }
@@ -118,7 +118,7 @@ namespace ProcessBlocker
         private static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
 
         [DllImport("user32.dll", EntryPoint = "FindWindowEx", CharSet = CharSet.Auto, SetLastError = true)]
-        private static extern IntPtr FindWindowEx(IntPtr hwndParent, IntPtr hwndChildAfter, [MarshalAs(UnmanagedType.VBByRefStr)] ref string lpszClass, [MarshalAs(UnmanagedType.VBByRefStr)] ref string lpszWindow);
+        private static extern IntPtr FindWindowEx(IntPtr hwndParent, IntPtr hwndChildAfter, string lpszClass, string lpszWindow);
 
         private static Timer aTimer = new Timer();
 
