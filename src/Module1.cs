@@ -64,15 +64,25 @@ namespace ProcessBlocker
                     }
                     if (flag)
                     {
-                        process.Kill();
-                        Console.WriteLine("Blocked/" + process.ProcessName.ToString());
+                        // A kill that is refused, or a process that exits first, skips only that
+                        // process; the scan goes on.
+                        try
+                        {
+                            process.Kill();
+                            Console.WriteLine("Blocked/" + process.ProcessName.ToString());
+                        }
+                        catch (Exception ex)
+                        {
+                            ProjectData.SetProjectError(ex);
+                            ProjectData.ClearProjectError();
+                        }
                     }
                 }
             }
             catch (Exception ex)
             {
-                // Any failure, such as a missing argument or a kill that is refused, ends this
-                // scan early. The keep-alive below is still printed.
+                // Any other failure, such as a missing argument, ends this scan early. The
+                // keep-alive below is still printed.
                 ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }

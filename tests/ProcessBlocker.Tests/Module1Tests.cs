@@ -12,11 +12,13 @@ namespace ProcessBlocker.Tests
     // long names that only these tests' processes carry.
     public class Module1Tests
     {
-        // Runs the helper as the launcher does, reads its lines for a while, then ends it through
-        // its input.
+        // Runs the helper as the launcher does, without the right to kill other users' processes,
+        // reads its lines for a while, then ends it through its input.
         private static List<string> Run(string argument, double seconds = 2)
         {
-            var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
+            var info = new ProcessStartInfo("setpriv") { RedirectStandardInput = true, RedirectStandardOutput = true };
+            info.ArgumentList.Add("--bounding-set=-kill");
+            info.ArgumentList.Add("dotnet");
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ProcessBlocker.dll"));
             if (argument != null)
                 info.ArgumentList.Add(argument);
@@ -39,13 +41,13 @@ namespace ProcessBlocker.Tests
             return lines;
         }
 
-        // A copy of /bin/sleep under the given process name.
-        private static Process Sleeper(string name)
+        // A copy of /bin/sleep under the given process name, run as root or as nobody.
+        private static Process Sleeper(string name, bool asNobody = false)
         {
-            string path = Path.Combine(AppContext.BaseDirectory, name);
+            string path = Path.Combine(Path.GetTempPath(), name);
             if (!File.Exists(path))
                 File.Copy("/bin/sleep", path);
-            return Process.Start(path, "60");
+            return asNobody ? Process.Start("setpriv", $"--reuid=65534 --regid=65534 --clear-groups {path} 60") : Process.Start(path, "60");
         }
 
         private static void End(params Process[] processes)
@@ -81,6 +83,8 @@ namespace ProcessBlocker.Tests
         [Fact]
         public void BlocksLowercasedNamesWithFragmentButSparesAllowedName()
         {
+            // Started first, so each scan meets it first: a kill the helper may not do.
+            Process refused = Sleeper("zzqtoolrefused", true);
             Process tool = Sleeper("zzqtool"), viewer = Sleeper("zzqtoolviewer"), mixed = Sleeper("ZzqMixed");
             try
             {
@@ -89,11 +93,11 @@ namespace ProcessBlocker.Tests
                 Assert.Contains("Blocked/ZzqMixed", lines);
                 Assert.DoesNotContain("Blocked/zzqtoolviewer", lines);
                 Assert.True(tool.WaitForExit(1000) && mixed.WaitForExit(1000));
-                Assert.False(viewer.HasExited);
+                Assert.False(viewer.HasExited || refused.HasExited);
             }
             finally
             {
-                End(tool, viewer, mixed);
+                End(refused, tool, viewer, mixed);
             }
         }
 
