@@ -86,6 +86,10 @@ namespace ProcessBlocker
                 ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
+            foreach (Process process in processes)
+            {
+                process.Dispose();
+            }
             Console.WriteLine("KA_PCH");
             if (num > 1)
             {
