@@ -26,43 +26,43 @@ namespace ProcessBlocker
 
         private static void tick(object sender, ElapsedEventArgs e)
         {
-            int num = 0;
+            int mapleCount = 0;
             Process[] processes = Process.GetProcesses();
             try
             {
                 foreach (Process process in processes)
                 {
-                    bool flag = false;
+                    bool blocked = false;
                     if (Operators.CompareString(process.ProcessName.ToString().ToLower(), "maplestory", false) == 0)
                     {
-                        num += 1;
+                        mapleCount += 1;
                     }
                     // The first argument holds three '/'-separated lists: index 0 is
                     // comma-separated name fragments to block, index 1 is window classes (see
                     // tick2), index 2 is exact names that stay allowed. Fragments are matched
                     // against the lowercased name, so they only hit when written in lowercase.
-                    foreach (string text in Environment.GetCommandLineArgs()[1].Split(new char[] { '/' })[0].Split(new char[] { ',' }))
+                    foreach (string fragment in Environment.GetCommandLineArgs()[1].Split(new char[] { '/' })[0].Split(new char[] { ',' }))
                     {
-                        if (process.ProcessName.ToLower().Contains(text))
+                        if (process.ProcessName.ToLower().Contains(fragment))
                         {
                             bool allowed = false;
                             // Allowed names must equal the whole lowercased name. Given "cheat"
                             // blocked and "cheatviewer" allowed, "cheatviewer" runs but
                             // "cheattool" is killed.
-                            foreach (string text2 in Environment.GetCommandLineArgs()[1].Split(new char[] { '/' })[2].Split(new char[] { ',' }))
+                            foreach (string allowedName in Environment.GetCommandLineArgs()[1].Split(new char[] { '/' })[2].Split(new char[] { ',' }))
                             {
-                                if (Operators.CompareString(process.ProcessName.ToLower(), text2, false) == 0)
+                                if (Operators.CompareString(process.ProcessName.ToLower(), allowedName, false) == 0)
                                 {
                                     allowed = true;
                                 }
                             }
                             if (!allowed)
                             {
-                                flag = true;
+                                blocked = true;
                             }
                         }
                     }
-                    if (flag)
+                    if (blocked)
                     {
                         // A kill that is refused, or a process that exits first, skips only that
                         // process; the scan goes on.
@@ -91,18 +91,18 @@ namespace ProcessBlocker
                 process.Dispose();
             }
             Console.WriteLine("KA_PCH");
-            if (num > 1)
+            if (mapleCount > 1)
             {
-                Console.WriteLine("MapleCount/" + Conversions.ToString(num));
+                Console.WriteLine("MapleCount/" + Conversions.ToString(mapleCount));
             }
-            IntPtr intPtr = FindWindow("MapleStoryClass", null);
-            if (intPtr != IntPtr.Zero)
+            IntPtr firstWindow = FindWindow("MapleStoryClass", null);
+            if (firstWindow != IntPtr.Zero)
             {
                 string className = "MapleStoryClass";
                 string windowName = null;
                 // Searching top-level windows after the first one finds a second window of the
                 // same class, so two or more clients always report 2.
-                if (FindWindowEx(IntPtr.Zero, intPtr, className, windowName) != IntPtr.Zero)
+                if (FindWindowEx(IntPtr.Zero, firstWindow, className, windowName) != IntPtr.Zero)
                 {
                     Console.WriteLine("MapleCount/2");
                 }
@@ -111,13 +111,13 @@ namespace ProcessBlocker
 
         public static void tick2(object sender, ElapsedEventArgs e)
         {
-            string[] array = Environment.GetCommandLineArgs()[1].Split(new char[] { '/' })[1].Split(new char[] { ',' });
-            for (int i = 0; i < array.Length; i++)
+            string[] windowClasses = Environment.GetCommandLineArgs()[1].Split(new char[] { '/' })[1].Split(new char[] { ',' });
+            for (int i = 0; i < windowClasses.Length; i++)
             {
-                string text = array[i];
-                if (FindWindow(text, null) != IntPtr.Zero)
+                string windowClass = windowClasses[i];
+                if (FindWindow(windowClass, null) != IntPtr.Zero)
                 {
-                    Console.WriteLine("Detected/" + text);
+                    Console.WriteLine("Detected/" + windowClass);
                     // The scan stops after the first pass that finds a window, but every name in
                     // that pass is still reported.
                     aTimer2.Enabled = false;
