@@ -33,7 +33,7 @@ namespace ProcessBlocker
                 foreach (Process process in processes)
                 {
                     bool blocked = false;
-                    if (Operators.CompareString(process.ProcessName.ToString().ToLower(), "maplestory", false) == 0)
+                    if (Operators.CompareString(process.ProcessName.ToLower(), "maplestory", false) == 0)
                     {
                         mapleCount += 1;
                     }
@@ -69,7 +69,7 @@ namespace ProcessBlocker
                         try
                         {
                             process.Kill();
-                            Console.WriteLine("Blocked/" + process.ProcessName.ToString());
+                            Console.WriteLine("Blocked/" + process.ProcessName);
                         }
                         catch (Exception ex)
                         {
@@ -98,11 +98,9 @@ namespace ProcessBlocker
             IntPtr firstWindow = FindWindow("MapleStoryClass", null);
             if (firstWindow != IntPtr.Zero)
             {
-                string className = "MapleStoryClass";
-                string windowName = null;
                 // Searching top-level windows after the first one finds a second window of the
                 // same class, so two or more clients always report 2.
-                if (FindWindowEx(IntPtr.Zero, firstWindow, className, windowName) != IntPtr.Zero)
+                if (FindWindowEx(IntPtr.Zero, firstWindow, "MapleStoryClass", null) != IntPtr.Zero)
                 {
                     Console.WriteLine("MapleCount/2");
                 }
