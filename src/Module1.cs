@@ -33,7 +33,7 @@ namespace ProcessBlocker
                 foreach (Process process in processes)
                 {
                     bool blocked = false;
-                    if (Operators.CompareString(process.ProcessName.ToLower(), "maplestory", false) == 0)
+                    if (process.ProcessName.ToLower() == "maplestory")
                     {
                         mapleCount += 1;
                     }
@@ -51,7 +51,7 @@ namespace ProcessBlocker
                             // "cheattool" is killed.
                             foreach (string allowedName in Environment.GetCommandLineArgs()[1].Split(new char[] { '/' })[2].Split(new char[] { ',' }))
                             {
-                                if (Operators.CompareString(process.ProcessName.ToLower(), allowedName, false) == 0)
+                                if (process.ProcessName.ToLower() == allowedName)
                                 {
                                     allowed = true;
                                 }
@@ -93,7 +93,7 @@ namespace ProcessBlocker
             Console.WriteLine("KA_PCH");
             if (mapleCount > 1)
             {
-                Console.WriteLine("MapleCount/" + Conversions.ToString(mapleCount));
+                Console.WriteLine("MapleCount/" + mapleCount);
             }
             IntPtr firstWindow = FindWindow("MapleStoryClass", null);
             if (firstWindow != IntPtr.Zero)
